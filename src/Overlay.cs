@@ -65,13 +65,13 @@ namespace HuginWhispers
             var width = Mathf.Min(1000f * k, Screen.width * 0.8f);
             var height = _label.CalcHeight(new GUIContent(_text), width);
             var rect = new Rect((Screen.width - width) / 2f, Screen.height * 0.11f, width, height);
-            var alpha = GUI.color;
+            var oldColor = GUI.color;
             // Alpha is 1 until the last second, then falls linearly: 0.5 seconds left gives 0.5.
             GUI.color = new Color(1f, 1f, 1f, Mathf.Clamp01(left / FadeSeconds));
             GUI.DrawTexture(rect, _munin ? _bgMunin : _bgHugin);
             GUI.Label(rect, _text, _label);
             // Restores GUI.color so later IMGUI drawing is not faded.
-            GUI.color = alpha;
+            GUI.color = oldColor;
         }
 
         private static Texture2D Solid(Color c)
