@@ -11,7 +11,7 @@ using Xunit;
 // The stand-ins hold the engine's and the game's global state, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The jobs of shared/JOBS.md, driven through the example host as a user drives it.</summary>
+/// <summary>The mod's jobs, driven through the example host as a user drives it.</summary>
 public class JobTests : IDisposable
 {
     private readonly string _config = Path.Combine(Path.GetTempPath(), "hugin-" + Guid.NewGuid().ToString("N"));
@@ -71,7 +71,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J1_StartBindsSettingsAndWritesPhraseFilesOnce()
+    public void StartBindsSettingsAndWritesPhraseFilesOnce()
     {
         Run("host Anna", "start");
         Assert.True(Plugin.Exclamation);
@@ -83,7 +83,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J2_PickSkipsCommentsAndBlanksReadsEditsAndFallsBack()
+    public void PickSkipsCommentsAndBlanksReadsEditsAndFallsBack()
     {
         Phrases.EnsureDefaults(Dir);
         var file = Path.Combine(Dir, "munin_texts.txt");
@@ -96,7 +96,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J3_SessionStartResetsAndHelloBringsAdminState()
+    public void SessionStartResetsAndHelloBringsAdminState()
     {
         Mute.SelfMuted = true;
         Raven.m_tempTexts.Add(new Raven.RavenText { m_key = "HuginWhispers_Call" });
@@ -110,7 +110,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J4_WindowKeyTogglesWindowWithSendAndMuteButtons()
+    public void WindowKeyTogglesWindowWithSendAndMuteButtons()
     {
         Open("join 2002 Bob bob-pc");
         Assert.True(TextInput.IsVisible());
@@ -122,7 +122,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J5_CallShowsTopicAndExclamationUntilTalkedTo()
+    public void CallShowsTopicAndExclamationUntilTalkedTo()
     {
         Open("raven hugin");
         var raven = Host.Ravens[0];
@@ -142,7 +142,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J6_QuipDrawsCaptionOnceLandedAndNeverTheExclamation()
+    public void QuipDrawsCaptionOnceLandedAndNeverTheExclamation()
     {
         Open("raven munin");
         var raven = Host.Ravens[0];
@@ -161,7 +161,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J7_CaptionStandsInWhenNoRavenComesAndFades()
+    public void CaptionStandsInWhenNoRavenComesAndFades()
     {
         Open();
         Run("type Де ти?", "click Надіслати: Anna", "frames 21");
@@ -177,7 +177,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void J8_AdminMutesPlayerIntoFileAndTellsTarget()
+    public void AdminMutesPlayerIntoFileAndTellsTarget()
     {
         Open("join 2002 Bob bob-pc");
         Run("click Вимкнути ворон: Bob", "frames 2");
