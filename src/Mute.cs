@@ -40,7 +40,7 @@ namespace HuginWhispers
         private static string FilePath
         {
             // Read as a property, so the config path is resolved at each use.
-            get { return Path.Combine(Path.Combine(BepInEx.Paths.ConfigPath, "RavenWatch"), "muted_players.txt"); }
+            get { return Path.Combine(Plugin.Dir, "muted_players.txt"); }
         }
 
         internal static void ResetClient()

@@ -41,9 +41,10 @@ namespace HuginWhispers
             get { return _exclamation.Value; }
         }
 
-        private static string Dir
+        /// <summary>The mod's folder in the config path: the phrase files and Mute's list.</summary>
+        internal static string Dir
         {
-            // The folder Mute keeps its list in, resolved at each use as Mute does.
+            // Resolved at each use, so a config path set after loading is followed.
             get { return Path.Combine(Paths.ConfigPath, "RavenWatch"); }
         }
 
